@@ -54,7 +54,7 @@ namespace TortaRen.Engine
         public List<SpeedChoice> Speeds = new List<SpeedChoice>();
     }
 
-    internal class BurnRequest
+    internal class BurnOptions
     {
         public string IsoPath;
         public string RecorderId;

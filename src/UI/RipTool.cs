@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using TortaRen.Engine;
 using TortaRen.Engine.Audio;
-using TortaRen.Engine.DiscIO;
+using static TortaRen.Engine.DiscIO;
 
 namespace TortaRen.UI
 {
@@ -176,7 +176,7 @@ namespace TortaRen.UI
         {
             if (Busy) return;
             OpticalDrive prev = drives.SelectedItem as OpticalDrive;
-            List<OpticalDrive> all = await Task.Run(new Func<List<OpticalDrive>>(DiscProtocol.ListOptical));
+            List<OpticalDrive> all = await Task.Run(new Func<List<OpticalDrive>>(DiscIO.ListOptical));
             int index = 0;
             if (prev != null)
             {
