@@ -8,6 +8,9 @@ namespace TortaRen.Engine.Imapi
     {
         public static T Create<T>(Guid clsid)
         {
+            // where there is no COM, the program's own class with that CLSID stands in (stubs/)
+            Type own = Environment.OSVersion.Platform == PlatformID.Win32NT ? null : Array.Find(typeof(Clsid).Assembly.GetTypes(), t => t.IsClass && t.GUID == clsid);
+            if (own != null) return (T)Activator.CreateInstance(own);
             if (Environment.OSVersion.Platform != PlatformID.Win32NT) throw new PlatformNotSupportedException("IMAPI2 needs Windows.");
             return (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true));
         }
