@@ -62,7 +62,7 @@ namespace TortaRen.Engine {
                 completed = true;
                 report(new JobProgress { Stage = "CREATED", Percent = 100, Log = "ISO created: " + outPath });
             } finally {
-                if (stream != null) Marshal.ReleaseComObject(stream);
+                Discs.Release(stream);
                 Discs.Release(result); Discs.Release(image);
                 if (!completed) { try { System.IO.File.Delete(outPath); } catch { } }
             }

@@ -257,6 +257,8 @@ namespace TortaRen.UI
                 }
             }
             finally { probing = false; }
+            // songs added while this ran are probed too
+            if (items.Any(i => i.Seconds < 0)) ProbeAll();
         }
 
         private void Rebuild()
