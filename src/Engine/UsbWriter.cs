@@ -93,8 +93,6 @@ namespace TortaRen.Engine
         public static void Write(string isoPath, UsbDisk disk, UsbPlan plan, bool legacyBios, Action<JobProgress> report, CancellationToken ct)
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT) throw new PlatformNotSupportedException("Writing USB sticks needs Windows.");
-            long image = new FileInfo(isoPath).Length;
-            if (image > disk.Size) throw new IOException("The image is " + Theme.Size(image) + " but the USB stick holds " + Theme.Size(disk.Size) + ".");
             if (plan.Mode == FlashMode.Hybrid) WriteRaw(isoPath, disk, report, ct);
             else if (plan.Mode == FlashMode.Windows) CopyWindows(isoPath, disk, legacyBios, report, ct);
             else throw new InvalidOperationException(plan.Description);
