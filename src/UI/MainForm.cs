@@ -404,6 +404,7 @@ namespace TortaRen.UI
             Func<Burner, MediaInfo> reader = Reader;
             MediaInfo info = await System.Threading.Tasks.Task.Run(delegate { return reader(b); });
             Info = info;
+            Speed.SetItems(info.Speeds.Cast<object>());
             Status.Set(info.CanBurn ? Theme.Ok : Theme.Warn, info.Message);
             Fire();
         }
