@@ -65,7 +65,10 @@ namespace TortaRen
 
         static void Open(string target)
         {
-            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            // off Windows Mono can't shell-open an address or a folder: the desktop's opener does
+            var psi = Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(target) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
+            try { Process.Start(psi); }
             catch (Exception ex) { Debug.WriteLine(ex.Message); }
         }
     }
