@@ -116,7 +116,8 @@ namespace TortaRen.UI
             bool ok = false;
             try
             {
-                await Task.Run(() => work(report, cts.Token));
+                // the empty Invoke waits behind the reports still queued, so the end comes after them
+                await Task.Run(() => { try { work(report, cts.Token); } finally { Invoke(new Action(delegate { })); } });
                 ok = true;
             }
             catch (OperationCanceledException)
