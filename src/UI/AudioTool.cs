@@ -199,6 +199,7 @@ namespace TortaRen.UI
             items[i] = items[j];
             items[j] = a;
             Rebuild();
+            list.SelectedItems.Clear();
             list.Items[j].Selected = list.Items[j].Focused = true;
         }
 
