@@ -383,6 +383,9 @@ namespace TortaRen.Engine.Audio
                 Rate = mp3.SampleRate;
                 Channels = mp3.Channels;
                 Duration = mp3.Duration.Ticks;
+                // as Media Foundation does, a file from which no audio decodes is refused
+                if (mp3.ReadSamples(new float[4096 * Channels], 0, 4096 * Channels) <= 0) throw new InvalidDataException("No audio decodes from this file.");
+                mp3.Time = TimeSpan.Zero;
             }
 
             public override long Frame { get { return mp3.Position / 4 / Channels; } }
