@@ -30,7 +30,7 @@ namespace TortaRen.UI
             {
                 int k = i;
                 names[i] = new TextLabel { Text = Names[i], TextFont = Theme.Head(12.0f), TextColor = Theme.Dim };
-                values[i] = new TextLabel { TextFont = Theme.Body(9.5f) };
+                values[i] = new TextLabel { TextFont = Theme.Body(9.5f), WrapText = true };
                 copies[i] = new PillButton { Text = "COPY", Icon = Glyph.Copy, Style = PillStyle.Ghost, TextFont = Theme.Head(12.0f) };
                 copies[i].Click += (s, e) => { if (sums[k] != null) Clipboard.SetText(sums[k]); };
                 sumCard.Controls.AddRange(new Control[] { names[i], values[i], copies[i] });
