@@ -204,26 +204,6 @@ namespace TortaRen.Tests
 
         // ----- the rules they rest on
 
-        [Theory]
-        [InlineData(44100, 705600)]      // 1 s: made up to the 4 s minimum
-        [InlineData(220600, 884352)]     // 5 s and 100 frames: up to whole 2352-byte CD frames
-        public void CdRawIsAtLeastFourSecondsOfWholeFrames(int frames, long bytes)
-        {
-            using (var dir = new TempDir())
-            {
-                byte[] pcm = Pcm(frames);
-                string raw = dir["t.raw"];
-                Assert.Equal(bytes, AudioPrep.ToCdRaw(dir.File("t.wav", Wav(44100, 2, pcm)), raw, p => { }, CancellationToken.None));
-                byte[] got = File.ReadAllBytes(raw);
-                Assert.Equal(bytes, got.Length);
-                int off = 0;
-                for (int i = 0; i < pcm.Length; i += 2)
-                    off = Math.Max(off, Math.Abs(BitConverter.ToInt16(pcm, i) - BitConverter.ToInt16(got, i)));
-                Assert.InRange(off, 0, 1);              // the music, through float and back
-                Assert.True(got.Skip(pcm.Length).All(b => b == 0));
-            }
-        }
-
         [Fact]
         public void ResamplerMakes48kHzMonoCdStereo()
         {

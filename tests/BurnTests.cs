@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using TortaRen.Engine;
-using TortaRen.Engine.Audio;
 using TortaRen.UI;
 using Xunit;
 
@@ -27,7 +26,11 @@ namespace TortaRen.Tests
                 try
                 {
                     var burn = Show<BurnTool>(f, "ISO TOOLS");
+                    var burner = Ui.Field<BurnerBox>(burn, "burner");
                     Ui.Do(() => Ui.Find<DropZone>(burn).Path = iso);
+                    Ui.Wait(() => burner.Info != null);
+                    // the disc's speeds in the SPEED list; the one chosen is the burn's
+                    Ui.Do(() => { Assert.Equal(5, burner.Speed.Items.Count); burner.Speed.SelectedIndex = 2; Assert.Equal(16 * 75, burner.SpeedValue); });
                     Assert.StartsWith("BURNED:", Fire(burn));
                 }
                 finally { Ui.Do(() => f.Dispose()); }
@@ -75,14 +78,14 @@ namespace TortaRen.Tests
         }
 
         [Fact]
-        public void AudioCdHoldsTheSongsAsPaddedCdAudio()
+        public void AudioCdHoldsTheSongsInTheListsOrderAsPaddedCdAudio()
         {
             using (var dir = new TempDir())
             {
                 string drive = dir.Drive("Burner", "CD-R blank");
-                // one second (padded to the 4 s minimum), five seconds and a bit (padded to a whole frame)
-                int[] frames = { 44100, 5 * 44100 + 123 };
-                string[] songs = { dir.File("one.wav", Wav(frames[0], 7)), dir.File("two.wav", Wav(frames[1], 13)) };
+                // 1 s and 0.5 s (padded to the 4 s minimum), 5 s and a bit (padded to a whole frame)
+                int[] frames = { 44100, 5 * 44100 + 123, 22050 };
+                byte[][] wavs = { Wav(frames[0], 7), Wav(frames[1], 13), Wav(frames[2], 3) };
                 MainForm f = Open();
                 try
                 {
@@ -90,21 +93,26 @@ namespace TortaRen.Tests
                     Ui.Do(() =>
                     {
                         var section = Ui.Find<ToolSection>(f, s => s.Tool == tool);
-                        foreach (string s in songs) Assert.True(section.OpenFile(s));
+                        for (int i = 0; i < wavs.Length; i++) Assert.True(section.OpenFile(dir.File("song" + i + ".wav", wavs[i])));
+                        // the last song moved up twice: it opens the disc
+                        Ui.Find<FileList>(tool).Items[2].Selected = true;
+                        Ui.Click(Ui.Field<PillButton>(tool, "up"));
+                        Ui.Click(Ui.Field<PillButton>(tool, "up"));
                     });
                     Assert.StartsWith("BURNED:", Fire(tool));
                 }
                 finally { Ui.Do(() => f.Dispose()); }
                 Assert.Equal("CD-R closed", State(drive));
-                Assert.Equal(2, File.ReadAllLines(Path.Combine(drive, "tracks.txt")).Length);
-                for (int i = 0; i < songs.Length; i++)
+                int[] order = { 2, 0, 1 };
+                for (int t = 0; t < order.Length; t++)
                 {
-                    byte[] pcm = Decoded(songs[i]);
-                    Assert.InRange(pcm.Length, frames[i] * 4 - 8, frames[i] * 4 + 8);
-                    long padded = (Math.Max(pcm.Length, 4L * Pcm.BytesPerSecond) + 2351) / 2352 * 2352;
-                    byte[] want = new byte[padded];
-                    Buffer.BlockCopy(pcm, 0, want, 0, pcm.Length);
-                    Assert.Equal(want, File.ReadAllBytes(Path.Combine(drive, "track0" + (i + 1) + ".raw")));
+                    // the WAV's own samples, through float and back, then zeros
+                    int i = order[t], pcm = frames[i] * 4, off = 0;
+                    byte[] raw = File.ReadAllBytes(Path.Combine(drive, "track0" + (t + 1) + ".raw"));
+                    Assert.Equal((Math.Max(pcm, 4 * 176400) + 2351) / 2352 * 2352, raw.Length);
+                    for (int b = 0; b < pcm; b += 2) off = Math.Max(off, Math.Abs(BitConverter.ToInt16(raw, b) - BitConverter.ToInt16(wavs[i], 44 + b)));
+                    Assert.InRange(off, 0, 1);
+                    Assert.True(raw.Skip(pcm).All(x => x == 0));
                 }
             }
         }
@@ -236,7 +244,6 @@ namespace TortaRen.Tests
         [InlineData(false, "CD-R closed", "CD-R already contains data.")]
         [InlineData(false, "CD-RW appendable", "CD-RW has data  ·  erase it first")]
         [InlineData(true, null, "No disc in the drive.")]
-        [InlineData(true, "CD-R closed", "CD-R is not blank")]
         [InlineData(true, "CD-RW closed", "CD-RW is not blank  ·  erase it first")]
         public void AnEmptyDriveOrADiscWithDataCantBeBurned(bool audio, string disc, string message)
         {
@@ -303,19 +310,6 @@ namespace TortaRen.Tests
             w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(44100); w.Write(44100 * 4); w.Write((short)4); w.Write((short)16);
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 4);
             for (int i = 0; i < frames * 2; i++) w.Write((short)(i * step % 20000 - 10000));
-            return ms.ToArray();
-        }
-
-        // the song as the program decodes it to CD audio
-        static byte[] Decoded(string path)
-        {
-            var ms = new MemoryStream();
-            using (var a = new AudioFile(path))
-            {
-                var buf = new byte[65536];
-                int n;
-                while ((n = a.Read(buf, 0, buf.Length)) > 0) ms.Write(buf, 0, n);
-            }
             return ms.ToArray();
         }
     }

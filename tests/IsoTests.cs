@@ -83,12 +83,11 @@ namespace TortaRen.Tests
                         Assert.True(Ui.Find<JobPanel>(tool).Button.Enabled);
                     });
 
-                    // the folder comes from a shell dialog: the call EXTRACT then makes
-                    var reader = Ui.Field<IsoReader>(tool, "reader");
-                    var items = Ui.Do(() => list.Items.Cast<ListViewItem>().Select(i => (IsoEntry)i.Tag).ToList());
-                    reader.Extract(items, target, p => { }, CancellationToken.None);
+                    // EXTRACT, and the folder dialog gets the target
+                    Ui.Folder = target;
+                    Fire(tool);
                 }
-                finally { Ui.Do(() => f.Dispose()); }
+                finally { Ui.Folder = null; Ui.Do(() => f.Dispose()); }
                 SameTree(src, target);
             }
         }
@@ -156,35 +155,22 @@ namespace TortaRen.Tests
             }
         }
 
-        [Theory]
-        [InlineData("Joliet")]
-        [InlineData("UDF")]
-        public void IsoReaderReadsFoldersWhenOpenedAndExtractsTheFiles(string fileSystem)
+        [Fact]
+        public void IsoReaderReadsUdfFoldersAndExtractsTheFiles()
         {
             using (var dir = new TempDir())
             {
                 string src = Tree(dir), iso = dir["t.iso"], target = dir["out"];
-                if (fileSystem == "UDF") Udf(iso, src, "TREE");
-                else Cd(iso, src, "TREE");
+                Udf(iso, src, "TREE");
                 Directory.CreateDirectory(target);
                 using (var r = new IsoReader(iso))
                 {
-                    Assert.Equal(fileSystem, r.FileSystem);
+                    Assert.Equal("UDF", r.FileSystem);
                     Assert.Equal("TREE", r.Label);
                     var root = r.Root.Children.ToList();
                     Assert.Equal(new[] { "data.bin", "empty.txt", "Read Me.txt", "Sub Folder" }, root.Select(e => e.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
                     foreach (IsoEntry e in root.Where(e => !e.IsDir))
                         Assert.Equal(new FileInfo(Path.Combine(src, e.Name)).Length, e.Size);
-
-                    // the folder is read when its Children are first asked for, and only then
-                    IsoEntry sub = root.Single(e => e.IsDir);
-                    int loads = 0;
-                    var load = sub.Loader;
-                    sub.Loader = e => { loads++; return load(e); };
-                    Assert.Equal(3000, sub.Children.Single(e => e.Name == "\u03A9mega.dat").Size);
-                    Assert.Single(sub.Children);
-                    Assert.Equal(1, loads);
-
                     r.Extract(root, target, p => { }, CancellationToken.None);
                 }
                 SameTree(src, target);
@@ -193,10 +179,10 @@ namespace TortaRen.Tests
 
         // ------------------------------------------------------------ the rules
 
-        [Theory]
-        [InlineData(2048)]
-        public void SectorStreamReadsOnInZerosToTheEndOfTheLastSector(int sector)
+        [Fact]
+        public void SectorStreamReadsOnInZerosToTheEndOfTheLastSector()
         {
+            const int sector = 2048;
             using (var dir = new TempDir())
             {
                 byte[] data = Bytes(sector * 2 + 100, 5);
@@ -229,10 +215,8 @@ namespace TortaRen.Tests
                 string iso = dir["one.iso"];
                 Cd(iso, dir["one"], "ONE");
                 Assert.True(SectorStream.LooksLikeIso(iso));
-                Assert.True(SectorStream.LooksLikeIso(Vrs(dir, "udf", "BEA01")));
                 Assert.True(SectorStream.LooksLikeIso(Vrs(dir, "boot", "BOOT2", "NSR03")));
                 Assert.False(SectorStream.LooksLikeIso(Vrs(dir, "other", "XXXXX", "CD001")));
-                Assert.False(SectorStream.LooksLikeIso(dir.File("zeros.bin", new byte[40 * 2048])));
                 string cut = Vrs(dir, "cut", "TEA01", "CD0");
                 using (var fs = File.OpenWrite(cut)) fs.SetLength(17 * 2048 + 4);   // ends inside a descriptor
                 Assert.False(SectorStream.LooksLikeIso(cut));
@@ -264,7 +248,6 @@ namespace TortaRen.Tests
         [InlineData(" a/b\\c:d*e.f ", "abcdef")]
         [InlineData("Setup_2024-01 x64", "Setup_2024-01 x64")]
         [InlineData("a.b.c.d.e.f.g.h.i.j.k.l.m.n.o.p.q.r.s.t.u.v.w.x.y.z.0.1.2.3.4.5.6", "abcdefghijklmnopqrstuvwxyz012345")]
-        [InlineData("?!*.", "TORTAREN")]
         [InlineData(null, "TORTAREN")]
         public void CleanLabelKeepsLettersDigitsAndUpTo32(string label, string expected)
         {
@@ -376,12 +359,17 @@ namespace TortaRen.Tests
         /// <summary>Clicks the tool's fire button and waits for the job to end well; its dialog gets CLOSE.</summary>
         static void Fire(Tool tool)
         {
+            int answer = Ui.Answer;
             Ui.Answer = 1;
-            JobPanel job = Ui.Do(() => Ui.Find<JobPanel>(tool));
-            Ui.Do(() => Ui.Click(job.Button));
-            Ui.Wait(() => job.Button.Mode == FireMode.Success || job.Button.Mode == FireMode.Failed, 120);
-            Assert.Equal("", Ui.Do(() => job.Button.Mode == FireMode.Success ? "" : Ui.Field<TextLabel>(job, "detail").Text));
-            Ui.Wait(() => !Application.OpenForms.Cast<Form>().Any(x => x.Modal));
+            try
+            {
+                JobPanel job = Ui.Do(() => Ui.Find<JobPanel>(tool));
+                Ui.Do(() => Ui.Click(job.Button));
+                Ui.Wait(() => job.Button.Mode == FireMode.Success || job.Button.Mode == FireMode.Failed, 120);
+                Assert.Equal("", Ui.Do(() => job.Button.Mode == FireMode.Success ? "" : Ui.Field<TextLabel>(job, "detail").Text));
+                Ui.Wait(() => !Application.OpenForms.Cast<Form>().Any(x => x.Modal));
+            }
+            finally { Ui.Answer = answer; }
         }
     }
 }

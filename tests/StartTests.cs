@@ -1,4 +1,8 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using TortaRen.UI;
 using Xunit;
@@ -43,6 +47,26 @@ namespace TortaRen.Tests
                     Assert.True(Ui.Do(() => Ui.Find<IsoSection>(f).Visible && burn.Visible));
                 }
                 finally { Ui.Do(() => f.Dispose()); }
+            }
+        }
+
+        [Fact]
+        public void AFooterLinkHandsItsAddressToTheDesktopsOpener()
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            using (var dir = new TempDir())
+            {
+                // an xdg-open first on PATH that writes down what it is given
+                string opener = dir.File("bin/xdg-open", Encoding.ASCII.GetBytes("#!/bin/sh\necho \"$1\" > \"$0.txt\"\n"));
+                Process.Start("chmod", "+x " + opener).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", dir["bin"] + ":" + path);
+                MainForm f = Ui.Do(() => { var m = new MainForm(null); m.Show(); return m; });
+                try
+                {
+                    Ui.Do(() => Ui.Click(Ui.Find<LinkText>(f, l => l.Text == "MeltaBex.net")));
+                    Ui.Wait(() => File.Exists(opener + ".txt") && File.ReadAllText(opener + ".txt") == "https://meltabex.example\n", 20);
+                }
+                finally { Environment.SetEnvironmentVariable("PATH", path); Ui.Do(() => f.Dispose()); }
             }
         }
     }

@@ -55,13 +55,22 @@ namespace TortaRen.Tests
         /// <summary>The button each dialog that comes up gets (by index); -1 closes it.</summary>
         public static int Answer;
 
+        /// <summary>The folder FolderPicker's dialog (Mono's FolderBrowserDialog) gets; null closes it.</summary>
+        public static string Folder;
+
         static void AnswerDialogs()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (!f.Modal) continue;
                 var buttons = All<PillButton>(f).ToList();
-                if (Answer >= 0 && Answer < buttons.Count)
+                TreeView tree = All<TreeView>(f).FirstOrDefault();
+                if (tree != null && Folder != null)
+                {
+                    Field<FolderBrowserDialog>(tree, "parentDialog").SelectedPath = Folder;   // kept while no folder is clicked
+                    All<Button>(f).First(b => b.Text == "OK").PerformClick();
+                }
+                else if (Answer >= 0 && Answer < buttons.Count)
                 {
                     // Ask puts its first button leftmost
                     Click(buttons.OrderBy(b => b.Left).ElementAt(Answer));
