@@ -21,6 +21,7 @@ namespace TortaRen.Tests
             using (var dir = new TempDir())
             {
                 string drive = dir.Drive("Burner", "CD-R blank");
+                dir.Drive("Empty", null);
                 string iso = MakeIso(dir);
                 MainForm f = Open();
                 try
@@ -29,6 +30,17 @@ namespace TortaRen.Tests
                     var burner = Ui.Field<BurnerBox>(burn, "burner");
                     Ui.Do(() => Ui.Find<DropZone>(burn).Path = iso);
                     Ui.Wait(() => burner.Info != null);
+                    // a read of the first burner that ends after the empty one's is chosen leaves the empty one's
+                    var slow = new ManualResetEventSlim();
+                    Func<Burner, MediaInfo> read = burner.Reader;
+                    burner.Reader = b => { if (b.Id == drive) slow.Wait(); return read(b); };
+                    Ui.Do(() => { burner.LoadMedia(); burner.Drives.SelectedIndex = 1; });
+                    Ui.Wait(() => !burner.Info.CanBurn);
+                    slow.Set();
+                    Thread.Sleep(500);
+                    Assert.Equal("No disc in the drive.", Ui.Do(() => burner.Info.Message));
+                    Ui.Do(() => burner.Drives.SelectedIndex = 0);
+                    Ui.Wait(() => burner.Info.CanBurn);
                     // the disc's speeds in the SPEED list; the one chosen is the burn's
                     Ui.Do(() => { Assert.Equal(5, burner.Speed.Items.Count); burner.Speed.SelectedIndex = 2; Assert.Equal(16 * 75, burner.SpeedValue); });
                     Assert.StartsWith("BURNED:", Fire(burn));

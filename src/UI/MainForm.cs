@@ -396,13 +396,16 @@ namespace TortaRen.UI
             }
         }
 
+        private int reads;
         public async void LoadMedia()
         {
+            int read = ++reads;
             Burner b = Selected;
             if (b == null) { Info = null; Fire(); return; }
             Status.Set(Theme.Faint, "Reading the disc…");
             Func<Burner, MediaInfo> reader = Reader;
             MediaInfo info = await System.Threading.Tasks.Task.Run(delegate { return reader(b); });
+            if (read != reads) return;     // a later read is under way: it has the say
             Info = info;
             Speed.SetItems(info.Speeds.Cast<object>());
             Status.Set(info.CanBurn ? Theme.Ok : Theme.Warn, info.Message);
