@@ -140,6 +140,21 @@ namespace TortaRen.Tests
                 UsbPlan plan = UsbWriter.Analyze(hybrid);
                 Assert.Equal(FlashMode.Hybrid, plan.Mode);
                 Assert.Contains("(LIVE)", plan.Description);
+                // ISO TO USB keeps the plan of the image chosen last, though the check of the one before ends later
+                string slow = dir["slow.iso"];
+                Process.Start("mkfifo", slow).WaitForExit();     // its check waits for something written to it
+                MainForm f = Show(dir);
+                try
+                {
+                    var usb = OpenTool<UsbTool>(f, "ISO TO USB");
+                    Ui.Do(() => { usb.OpenFile(slow); usb.OpenFile(hybrid); });
+                    var status = Ui.Do(() => Ui.Field<StatusLine>(usb, "plan"));
+                    Ui.Wait(() => Ui.Field<string>(status, "text").Contains("(LIVE)"));
+                    File.WriteAllText(slow, "x");
+                    Thread.Sleep(500);
+                    Assert.Contains("(LIVE)", Ui.Do(() => Ui.Field<string>(status, "text")));
+                }
+                finally { Ui.Do(() => f.Dispose()); }
 
                 dir.File("win/sources/install.wim", Bytes(3000, 2));
                 string noBoot = dir["noboot.iso"];

@@ -85,10 +85,12 @@ namespace TortaRen.UI {
             usbPlan = null;
             try {
                 UsbPlan p = await Task.Run(() => UsbWriter.Analyze(path));
+                if (path != iso.Path) return;     // another image was chosen meanwhile
                 usbPlan = p;
                 plan.Set(p.Mode == FlashMode.Unsupported ? Theme.Err : Theme.Ok, p.Description);
                 Log.Add(p.Description, p.Mode == FlashMode.Unsupported ? Theme.Warn : Theme.Ok);
             } catch (Exception ex) {
+                if (path != iso.Path) return;
                 plan.Set(Theme.Err, "This file is not a readable ISO image.");
                 Log.Add(ex.Message, Theme.Err);
             }
