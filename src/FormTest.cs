@@ -110,7 +110,7 @@ namespace TortaRen
 				if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
 					// txtIsoPath is read-only, so this dialog is the only way the path is set;
-					// bgwBurn_DoWork reads it when the burn starts.
+					// btnWrite_Click hands it to bgwBurn_DoWork when the burn starts.
 					txtIsoPath.Text = ofd.FileName;
 				}
 			}
@@ -150,6 +150,11 @@ namespace TortaRen
 					// same recorder.
 					tortaRener.CloseMedia = chkClose.Checked;
 					tortaRener.EjectAfterBurned = chkEject.Checked;
+					if (cmbDrives.SelectedIndex < 0)
+					{
+						global::System.Windows.Forms.MessageBox.Show("No recorder found.");
+						return;
+					}
 					tortaRener.SelectRecorder(this.recorders[cmbDrives.SelectedIndex]);
 
 					if (!Imapi.v2.TortaRener.BurnHelper.CanWriteMedia(this.recorders[cmbDrives.SelectedIndex]))
@@ -174,7 +179,7 @@ namespace TortaRen
 						// change reaches the burner while it writes; RunWorkerCompleted unlocks
 						// them.
 						EnableControls(false);
-						bgwBurn.RunWorkerAsync();
+						bgwBurn.RunWorkerAsync(txtIsoPath.Text);
 					}
 					else
 					{
@@ -251,8 +256,8 @@ namespace TortaRen
 
 		/// <summary>
 		/// Runs on a worker thread. Write blocks until the burn ends, and progress reaches the UI
-		/// only through the stage handlers above. Both caught exception types end DoWork normally,
-		/// so RunWorkerCompleted gets no Error in those cases.
+		/// only through the stage handlers above. Both caught exception types show their message and
+		/// end DoWork cancelled, so RunWorkerCompleted gets Cancelled in those cases.
 		/// </summary>
 		private void bgwBurn_DoWork(object sender, DoWorkEventArgs e)
 		{
@@ -261,17 +266,19 @@ namespace TortaRen
 				// Reset before Write so the first writing-data event of this burn adds its log
 				// entry.
 				this.bStartedWrite = false;
-				tortaRener.AttachIsoFile(txtIsoPath.Text);
+				tortaRener.AttachIsoFile((string)e.Argument);
 				tortaRener.Write();
 			}
 			catch (Imapi.v2.TortaRener.BurnException ex)
 			{
 				this.bgwBurn.CancelAsync();
 				global::System.Windows.Forms.MessageBox.Show(ex.Message);
+				e.Cancel = true;
 			}
 			catch (global::System.IO.IOException ex)
 			{
 				global::System.Windows.Forms.MessageBox.Show(ex.Message);
+				e.Cancel = true;
 			}
 		}
 
@@ -336,10 +343,18 @@ namespace TortaRen
 		/// <summary>
 		/// Runs on the UI thread whenever DoWork returns, and unlocks the controls so another burn
 		/// can start. The message box is modal, so the log entry is added only after it is closed.
+		/// A burn that ended in an error, caught or not, is logged as failed.
 		/// </summary>
 		private void bgwBurn_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			EnableControls(true);
+			if (e.Error != null || e.Cancelled)
+			{
+				// DoWork has shown the message of the errors it caught
+				if (e.Error != null) MessageBox.Show(e.Error.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				lstEvents.Items.Insert(0, string.Format("{0} - Burn failed.", DateTime.Now.ToLongTimeString()));
+				return;
+			}
 			MessageBox.Show("Burn complete.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			lstEvents.Items.Insert(0, string.Format("{0} - Burn complete.", DateTime.Now.ToLongTimeString()));
 		}

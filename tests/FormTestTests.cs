@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -35,7 +36,7 @@ namespace TortaRen.Tests
         }
 
         [Fact]
-        public void ADiscWithDataIsNotWritten()
+        public void ADiscWithDataIsNotWrittenNorIsAFileThatIsNoIsoOrABurnWithoutBurner()
         {
             using (var dir = new TempDir())
             {
@@ -54,6 +55,20 @@ namespace TortaRen.Tests
                     Assert.True(Ui.Do(() => Ui.Field<Button>(f, "_btnWrite").Enabled));
                     Assert.Equal(old, File.ReadAllBytes(Path.Combine(drive, "disc.iso")));
                     Assert.Equal("CD-R appendable", File.ReadAllText(Path.Combine(drive, "disc.txt")).Trim());
+
+                    // on a blank disc, a file that is no ISO: the burn fails and is logged so
+                    File.WriteAllText(Path.Combine(drive, "disc.txt"), "CD-R blank");
+                    string notIso = dir.File("notes.iso", old);
+                    Ui.Do(() => { Ui.Field<TextBox>(f, "_txtIsoPath").Text = notIso; Ui.Field<Button>(f, "_btnWrite").PerformClick(); });
+                    Ui.Wait(() => Log(f).Length > 0);
+                    Assert.Equal(new[] { "Burn failed." }, Ui.Do(() => Log(f)));
+                    Close(f);
+
+                    // no burner at all
+                    Environment.SetEnvironmentVariable("TORTAREN_DRIVES", dir["none"]);
+                    f = Open(Iso(dir));
+                    Ui.Do(() => Ui.Field<Button>(f, "_btnWrite").PerformClick());
+                    Assert.Contains("No recorder found.", seen.Texts);
                 }
                 finally
                 {
