@@ -311,7 +311,7 @@ namespace TortaRen.Engine
 
 		private static IEnumerable<FileInfo> SafeEnum(string dir)
 		{
-			try { return new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories); }
+			try { return new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories).ToList(); }
 			catch { return Enumerable.Empty<FileInfo>(); }
 		}
 
