@@ -18,8 +18,10 @@ namespace TortaRen.Engine {
 
         public IsoReader(string path) {
             fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024);
-            if (!TryUdf() && !TryIso9660())  // UDF takes precedence over ISO 9660
-                throw new InvalidDataException("This file is not a readable ISO image.");
+            try {
+                if (!TryUdf() && !TryIso9660())  // UDF takes precedence over ISO 9660
+                    throw new InvalidDataException("This file is not a readable ISO image.");
+            } catch { fs.Dispose(); throw; }
         }
         public void Dispose() { fs.Dispose(); }
 

@@ -91,6 +91,7 @@ namespace TortaRen.UI
                 using (var b = Theme.FireBrush(rect, 0)) g.DrawString(Text, TextFont, b, rect, sf);
             else
                 using (var b = new SolidBrush(Enabled ? TextColor : Theme.Faint)) g.DrawString(Text, TextFont, b, rect, sf);
+            sf.Dispose();
         }
     }
 
@@ -650,7 +651,8 @@ namespace TortaRen.UI
             base.OnClick(e);
             // An empty list opens no menu.
             if (Items.Count == 0) return;
-            // A fresh menu is built on every click, with the current item in bold.
+            // A fresh menu is built on every click, with the current item in bold, and released once
+            // it closes.
             var menu = new ContextMenuStrip { Renderer = new DarkRenderer(), ShowImageMargin = false, Font = Theme.Body(10) };
             for (int i = 0; i < Items.Count; i++)
             {
@@ -664,6 +666,7 @@ namespace TortaRen.UI
             }
             // At least as wide as the control and shown two pixels below its bottom edge.
             menu.MinimumSize = new Size(Width, 0);
+            menu.Closed += (s, a) => BeginInvoke(new Action(menu.Dispose));
             menu.Show(this, new Point(0, Height + 2));
         }
 

@@ -122,7 +122,8 @@ namespace TortaRen.UI
                 using (Pen p = new Pen(Theme.Line, th)) g.DrawEllipse(p, track);
                 if (mode == FireMode.Working)
                 {
-                    using (Pen p = new Pen(Theme.FireBrush(box, 45, 255), th) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    using (LinearGradientBrush fb = Theme.FireBrush(box, 45, 255))
+                    using (Pen p = new Pen(fb, th) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     {
                         if (percent >= 0)
                         {

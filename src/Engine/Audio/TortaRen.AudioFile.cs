@@ -27,14 +27,14 @@ namespace TortaRen.Engine.Audio
             MF.Start();
 
             MF.MFCreateSourceReaderFromURL(path, IntPtr.Zero, out reader);
-            reader.SetStreamSelection(MF.MF_SOURCE_READER_ALL_STREAMS, false);
-            reader.SetStreamSelection(MF.MF_SOURCE_READER_FIRST_AUDIO_STREAM, true);
 
             // Ask for float 44.1 kHz stereo; failing that, float in the native layout.
             int importedRate = Pcm.Rate, importedChannels = 2;
             IMFMediaType want = null;
             try
             {
+                reader.SetStreamSelection(MF.MF_SOURCE_READER_ALL_STREAMS, false);
+                reader.SetStreamSelection(MF.MF_SOURCE_READER_FIRST_AUDIO_STREAM, true);
                 MF.MFCreateMediaType(out want);
                 MF.Set(want, MFGuids.MajorType, MFGuids.MediaTypeAudio);
                 MF.Set(want, MFGuids.Subtype, MFGuids.AudioFloat);

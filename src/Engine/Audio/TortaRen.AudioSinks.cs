@@ -76,6 +76,7 @@ namespace TortaRen.Engine.Audio
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
+                Dispose();
                 throw new IOException("The MP3 encoder of Windows didn't start (0x" +
                     ((uint)ex.ErrorCode).ToString("X8") + "). Choose FLAC or WAV.");
             }
