@@ -189,6 +189,13 @@ namespace TortaRen.Tests
                     r.Extract(root, target, p => { }, CancellationToken.None);
                 }
                 SameTree(src, target);
+                // an image cut short inside a file doesn't extract as if whole
+                long at;
+                using (var r = new IsoReader(iso)) at = r.Root.Children.Single(e => e.Name == "data.bin").Extents[0].Offset + 1000;
+                using (var cut = new FileStream(iso, FileMode.Open)) cut.SetLength(at);
+                Directory.CreateDirectory(dir["cut"]);
+                using (var r = new IsoReader(iso))
+                    Assert.Throws<EndOfStreamException>(() => r.Extract(r.Root.Children, dir["cut"], p => { }, CancellationToken.None));
             }
         }
 

@@ -376,7 +376,7 @@ namespace TortaRen.Engine {
                                 int chunk = (int)Math.Min(buf.Length, n - pos);
                                 if (ex.Sparse) Array.Clear(buf, 0, chunk);
                                 else lock (fs) { fs.Position = ex.Offset + pos; chunk = fs.Read(buf, 0, chunk); }
-                                if (chunk <= 0) break;
+                                if (chunk <= 0) throw new EndOfStreamException("The image ends inside " + e.Name + ": the ISO is incomplete.");
                                 o.Write(buf, 0, chunk);
                                 pos += chunk; done += chunk;
                                 double elapsed = (DateTime.Now - start).TotalSeconds;
