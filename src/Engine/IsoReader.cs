@@ -9,7 +9,7 @@ namespace TortaRen.Engine {
     // Directory contents are read lazily, only when a directory is opened.
     internal class IsoReader : IDisposable {
         private readonly FileStream fs;
-        private const int B = 2048;
+        private const int SectorSize = 2048;
 
         public string FileSystem { get; private set; }
         public string Label { get; private set; }
@@ -52,10 +52,9 @@ namespace TortaRen.Engine {
         // ---- ISO 9660 / Joliet / Rock Ridge ----
 
         private bool TryIso9660() {
-            const int SectorSize = 2048;
             byte[] pvd = null, svd = null;
             for (int s = 16; s < 64; s++) {
-                byte[] v = ReadAt(s * (long)SectorSize, 2048);
+                byte[] v = ReadAt(s * (long)SectorSize, SectorSize);
                 if (v[1] != 'C' || v[2] != 'D' || v[3] != '0' || v[4] != '0' || v[5] != '1') break;
                 if (v[0] == 255) break;
                 if (v[0] == 1 && pvd == null) pvd = v;
@@ -86,7 +85,7 @@ namespace TortaRen.Engine {
             int o = 0; IsoEntry open = null;
             while (o < data.Length) {
                 int len = data[o];
-                if (len == 0) { o = ((o / 2048) + 1) * 2048; continue; }
+                if (len == 0) { o = ((o / SectorSize) + 1) * SectorSize; continue; }
                 if (o + len > data.Length || len < 34) break;
                 int nlen = data[o + 32]; byte flags = data[o + 25];
                 bool isDir = (flags & 2) != 0, notLast = (flags & 0x80) != 0;
@@ -105,7 +104,7 @@ namespace TortaRen.Engine {
                 int semi = name.LastIndexOf(';'); if (semi > 0) name = name.Substring(0, semi);
                 if (!isDir && name.EndsWith(".") && !joliet) name = name.TrimEnd('.');
 
-                var ext = new IsoExtent { Offset = lba * 2048L, Length = size };
+                var ext = new IsoExtent { Offset = lba * SectorSize, Length = size };
                 // multi-extent files (same name, flag bit 7 on all but last)
                 if (open != null && open.Name == name) {
                     open.Extents.Add(ext); open.Size += size;
@@ -155,22 +154,22 @@ namespace TortaRen.Engine {
         private bool TryUdf() {
             bool nsr = false;
             for (int s = 16; s < 32; s++) {
-                byte[] v = ReadAt(s * (long)B, 8);
+                byte[] v = ReadAt(s * (long)SectorSize, 8);
                 string id = Encoding.ASCII.GetString(v, 1, 5);
                 if (id == "NSR02" || id == "NSR03") { nsr = true; break; }
                 if (v[1] == 0 && v[2] == 0) break;
             }
             if (!nsr) return false;
 
-            byte[] vdp = ReadAt(256 * (long)B, B);
+            byte[] vdp = ReadAt(256 * (long)SectorSize, SectorSize);
             if (Tag(vdp) != 2) return false;
             uint mainLen = BitConverter.ToUInt32(vdp, 16); uint mainLoc = BitConverter.ToUInt32(vdp, 20);
             byte[] fsd = null;
-            for (uint s = 0; s < Math.Max(1u, mainLen / B) && s < 64; s++) {
-                byte[] d = ReadAt((mainLoc + s) * (long)B, B);
+            for (uint s = 0; s < Math.Max(1u, mainLen / SectorSize) && s < 64; s++) {
+                byte[] d = ReadAt((mainLoc + s) * (long)SectorSize, SectorSize);
                 int t = Tag(d);
                 if (t == 8 || t == 0) break;                       // terminator / blank
-                if (t == 5) partStarts[BitConverter.ToUInt16(d, 22)] = (long)BitConverter.ToUInt32(d, 188);
+                if (t == 5) partStarts[BitConverter.ToUInt16(d, 22)] = BitConverter.ToUInt32(d, 188);
                 if (t == 6 && fsd == null) fsd = d;
             }
             if (fsd == null || partStarts.Count == 0) return false;
@@ -178,7 +177,7 @@ namespace TortaRen.Engine {
 
             // partition maps describe how virtual LBNs map to physical sectors
             int nMaps = (int)BitConverter.ToUInt32(fsd, 268), pos = 440;
-            for (int i = 0; i < nMaps && pos < B; i++) {
+            for (int i = 0; i < nMaps && pos < SectorSize; i++) {
                 int type = fsd[pos], len = fsd[pos + 1];
                 var m = new PartMap { Type = type };
                 if (type == 1) m.PhysNumber = BitConverter.ToUInt16(fsd, pos + 4);
@@ -196,17 +195,17 @@ namespace TortaRen.Engine {
             var meta = maps.FirstOrDefault(x => x.Metadata);
             if (meta != null) {
                 long pstart = PhysStart(meta.PhysNumber);
-                byte[] icb = ReadAt((pstart + (long)meta.MetaFileLoc) * B, B);
+                byte[] icb = ReadAt((pstart + meta.MetaFileLoc) * SectorSize, SectorSize);
                 long dummy;
-                metaExtents = FileExtents(icb, maps.IndexOf(meta) == 0 ? -1 : -1, out dummy, meta.PhysNumber);
+                metaExtents = FileExtents(icb, -1, out dummy, meta.PhysNumber);
             }
 
             // logical volume → file set descriptor → root directory ICB
             uint rootLoc = BitConverter.ToUInt32(fsd, 252); int rootRef = BitConverter.ToUInt16(fsd, 256);
-            byte[] rootIcb = ReadAt(Lbn(rootRef, rootLoc), B);
+            byte[] rootIcb = ReadAt(Lbn(rootRef, rootLoc), SectorSize);
             if (Tag(rootIcb) != 256) return false;
             uint feLoc = BitConverter.ToUInt32(rootIcb, 404); int feRef = BitConverter.ToUInt16(rootIcb, 408);
-            byte[] fe = ReadAt(Lbn(feRef, feLoc), B);
+            byte[] fe = ReadAt(Lbn(feRef, feLoc), SectorSize);
             int ftag = Tag(fe);
             if (ftag != 261 && ftag != 266) return false;
             long dsize;
@@ -225,11 +224,11 @@ namespace TortaRen.Engine {
         private long Lbn(int partRef, long lbn) {
             var m = (partRef >= 0 && partRef < maps.Count) ? maps[partRef] : maps[0];
             if (m.Metadata && metaExtents != null) {  // virtual allocation: metadata file
-                long off = lbn * (long)B;
+                long off = lbn * SectorSize;
                 foreach (var ex in metaExtents) { if (off < ex.Length) return ex.Offset + off; off -= ex.Length; }
                 return -1;
             }
-            return (PhysStart(m.PhysNumber) + lbn) * (long)B;
+            return (PhysStart(m.PhysNumber) + lbn) * SectorSize;
         }
 
         private static int Tag(byte[] d) { return BitConverter.ToUInt16(d, 0); }
@@ -242,7 +241,7 @@ namespace TortaRen.Engine {
             int lenAd = (int)BitConverter.ToUInt32(fe, ex ? 212 : 172);
             int adStart = (ex ? 216 : 176) + lenEa;
             int alloc = BitConverter.ToUInt16(fe, 34) & 7;
-            Func<long, long> toOff = lbn => physPartition >= 0 ? (PhysStart(physPartition) + lbn) * B : Lbn(partRef, lbn);
+            Func<long, long> toOff = lbn => physPartition >= 0 ? (PhysStart(physPartition) + lbn) * SectorSize : Lbn(partRef, lbn);
             if (alloc == 3) { // embedded
                 exts.Add(new IsoExtent { Offset = -1, Length = lenAd });
                 embedded[exts[0]] = SubArray(fe, adStart, Math.Min(lenAd, fe.Length - adStart));
@@ -261,9 +260,9 @@ namespace TortaRen.Engine {
                 if (type == 3) {
                     // continuation: the allocation descriptors go on in
                     // another sector, which is read and appended
-                    byte[] next = ReadAt(alloc == 1 ? Lbn(part, lbn) : toOff(lbn), B);
+                    byte[] next = ReadAt(alloc == 1 ? Lbn(part, lbn) : toOff(lbn), SectorSize);
                     fe = Concat(SubArray(fe, 0, p), next, 24);
-                    end = p + (int)Math.Min(length, 2048) - 24;
+                    end = p + (int)Math.Min(length, SectorSize) - 24;
                     continue;
                 }
                 long o = alloc == 1 ? Lbn(part, lbn) : toOff(lbn);
@@ -304,7 +303,7 @@ namespace TortaRen.Engine {
                 if (!parent && !deleted && idLen > 0 && nameAt + idLen <= data.Length) {
                     string name = DChars(data, nameAt, idLen);
                     try {
-                        byte[] icb = ReadAt(Lbn(icbRef, icbLoc), B); int t = Tag(icb);
+                        byte[] icb = ReadAt(Lbn(icbRef, icbLoc), SectorSize); int t = Tag(icb);
                         if (t == 261 || t == 266) {
                             long sz; var exts = FileExtents(icb, icbRef, out sz);
                             int icbType = icb[27]; // 4 = directory in ICB file type too
