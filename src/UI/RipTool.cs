@@ -163,20 +163,20 @@ namespace TortaRen.UI
         private bool IsMine()
         {
             Tuple<object, object> t = PlayerBar.Player.Tag as Tuple<object, object>;
-            return t != null && t.Item1 == (object)this;
+            return t != null && t.Item1 == this;
         }
 
         private bool IsPlaying(object o)
         {
             Tuple<object, object> t = PlayerBar.Player.Tag as Tuple<object, object>;
-            return t != null && t.Item1 == (object)this && t.Item2 == o && PlayerBar.Player.State != PlayState.Stopped;
+            return t != null && t.Item1 == this && t.Item2 == o && PlayerBar.Player.State != PlayState.Stopped;
         }
 
         private async void LoadDrives()
         {
             if (Busy) return;
             OpticalDrive prev = drives.SelectedItem as OpticalDrive;
-            List<OpticalDrive> all = await Task.Run(new Func<List<OpticalDrive>>(DiscIO.ListOptical));
+            List<OpticalDrive> all = await Task.Run(DiscIO.ListOptical);
             int index = 0;
             if (prev != null)
             {
@@ -201,7 +201,7 @@ namespace TortaRen.UI
             int token = ++loadToken;
             status.Set(Theme.Warn, "Reading the CD…");
             CdInfo cdi = null;
-            try { cdi = await Task.Run(new Func<CdInfo>(delegate { return CdReader.ReadToc(d.Letter); })); }
+            try { cdi = await Task.Run(delegate { return CdReader.ReadToc(d.Letter); }); }
             catch (UnauthorizedAccessException) { status.Set(Theme.Err, "Windows needs administrator rights to read this CD."); }
             catch (Exception) { status.Set(Theme.Faint, "Insert an audio CD in " + d.Letter + ":"); }
             if (token != loadToken) return;
@@ -214,7 +214,7 @@ namespace TortaRen.UI
             artist.Text = string.Empty;
             album.Text = string.Empty;
             CdInfo c = cd;
-            bool found = await Task.Run(new Func<bool>(delegate { return MusicBrainz.Lookup(c); }));
+            bool found = await Task.Run(delegate { return MusicBrainz.Lookup(c); });
             if (token != loadToken) return;
             if (found)
             {
@@ -267,7 +267,7 @@ namespace TortaRen.UI
         private int CurrentIndex()
         {
             Tuple<object, object> cur = PlayerBar.Player.Tag as Tuple<object, object>;
-            if (cd != null && cur != null && cur.Item1 == (object)this)
+            if (cd != null && cur != null && cur.Item1 == this)
             {
                 int i = cd.Tracks.IndexOf(cur.Item2 as CdTrack);
                 if (i >= 0) return i;
@@ -328,7 +328,7 @@ namespace TortaRen.UI
                 long bytes = tracks.Sum(delegate(CdTrack t) { return t.Bytes; });
                 long done = 0;
                 DateTime start = DateTime.Now;
-                byte[] buf = new byte[2352 * 20];
+                byte[] buf = new byte[CdReader.RawSector * 20];
                 foreach (CdTrack t in tracks)
                 {
                     ct.ThrowIfCancellationRequested();

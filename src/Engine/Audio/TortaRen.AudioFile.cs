@@ -42,11 +42,11 @@ namespace TortaRen.Engine.Audio
                 bool done = false;
                 try
                 {
-                    MF.Set(want, MFGuids.SamplesPerSecond, 44100);
+                    MF.Set(want, MFGuids.SamplesPerSecond, Pcm.Rate);
                     MF.Set(want, MFGuids.NumChannels, 2);
                     MF.Set(want, MFGuids.BitsPerSample, 32);
                     MF.Set(want, MFGuids.BlockAlignment, 8);
-                    MF.Set(want, MFGuids.AvgBytesPerSecond, 44100 * 8);
+                    MF.Set(want, MFGuids.AvgBytesPerSecond, Pcm.Rate * 8);
                     reader.SetCurrentMediaType(MF.MF_SOURCE_READER_FIRST_AUDIO_STREAM, IntPtr.Zero, want);
                     done = true;
                 }
@@ -63,7 +63,7 @@ namespace TortaRen.Engine.Audio
                 IMFMediaType got;
                 reader.GetCurrentMediaType(MF.MF_SOURCE_READER_FIRST_AUDIO_STREAM, out got);
                 // A decoder may keep the native format instead: take the truth from it.
-                importedRate = MF.Get(got, MFGuids.SamplesPerSecond, 44100);
+                importedRate = MF.Get(got, MFGuids.SamplesPerSecond, Pcm.Rate);
                 importedChannels = MF.Get(got, MFGuids.NumChannels, 2);
                 MF.Release(got);
             }

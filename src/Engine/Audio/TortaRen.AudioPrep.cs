@@ -28,7 +28,7 @@ namespace TortaRen.Engine.Audio
                 }
                 long min = 4L * Pcm.BytesPerSecond;     // 4 s minimum track length
                 long padded = Math.Max(total, min);
-                padded = (padded + 2351) / 2352 * 2352; // whole CD frames
+                padded = (padded + CdReader.RawSector - 1) / CdReader.RawSector * CdReader.RawSector; // whole CD frames
                 if (padded > total) fs.Write(new byte[padded - total], 0, (int)(padded - total));
                 return padded;
             }

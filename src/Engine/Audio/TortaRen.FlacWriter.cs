@@ -105,7 +105,7 @@ namespace TortaRen.Engine.Audio
             s.Write(Block, 16); s.Write(Block, 16);
             s.Write(minFrame == int.MaxValue ? 0 : minFrame, 24);
             s.Write(maxFrame, 24);
-            s.Write(44100, 20);
+            s.Write(Pcm.Rate, 20);
             s.Write(2 - 1, 3);
             s.Write(16 - 1, 5);
             s.Write((int)((totalSamples >> 32) & 0xF), 4);

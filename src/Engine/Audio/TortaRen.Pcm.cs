@@ -9,7 +9,7 @@ namespace TortaRen.Engine.Audio
     internal static class Pcm
     {
         public const int Rate = 44100;
-        public const int BytesPerSecond = 44100 * 2 * 2;   // 176400
+        public const int BytesPerSecond = Rate * 2 * 2;   // 176400
 
         public static string Time(long bytes)
         {

@@ -14,7 +14,7 @@ namespace TortaRen.Engine.Audio
     internal sealed class AudioPlayer
     {
         // 20 raw CD sectors a block, about 0.27 s; four of them queued
-        const int Blocks = 4, BlockBytes = 2352 * 20;
+        const int Blocks = 4, BlockBytes = CdReader.RawSector * 20;
 
         private sealed class Session
         {
