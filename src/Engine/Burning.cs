@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
@@ -275,7 +274,7 @@ namespace TortaRen.Engine
 			}
 			long totalBytes = pairs.Sum(x => new FileInfo(x.Item1).Length), verifiedBytes = 0;
 			var buf = new byte[1024 * 1024];
-			var b1 = new byte[1024 * 1024];
+			var onDisc = new byte[1024 * 1024];
 			DateTime started = DateTime.Now;
 			foreach (Tuple<string, string> p in pairs)
 			{
@@ -290,9 +289,9 @@ namespace TortaRen.Engine
 						ct.ThrowIfCancellationRequested();
 						int n = a.Read(buf, 0, buf.Length);
 						if (n <= 0) break;
-						int m = 0; while (m < n) { int r = b.Read(b1, m, n - m); if (r <= 0) break; m += r; }
+						int m = 0; while (m < n) { int r = b.Read(onDisc, m, n - m); if (r <= 0) break; m += r; }
 						if (m != n) throw new BurnError("Verification failed: can't read " + Path.GetFileName(p.Item1) + " from the disc.");
-						for (int i = 0; i < n; i++) if (buf[i] != b1[i])
+						for (int i = 0; i < n; i++) if (buf[i] != onDisc[i])
 							throw new BurnError("Verification failed: " + Path.GetFileName(p.Item1) + " is different on the disc.");
 						verifiedBytes += n;
 						double secs = (DateTime.Now - started).TotalSeconds;
@@ -320,7 +319,6 @@ namespace TortaRen.Engine
 			var info = new MediaInfo();
 			IDiscRecorder2 rec = null;
 			IDiscFormat2Erase er = null;
-			IDiscFormat2Data any = null;
 			try
 			{
 				rec = Clsid.Create<IDiscRecorder2>(Clsid.DiscRecorder2);
@@ -343,7 +341,7 @@ namespace TortaRen.Engine
 			}
 			catch (COMException ex) { info.Message = Errors.Friendly(ex); }
 			catch (Exception ex) { info.Message = ex.Message; }
-			finally { Discs.Release(any); Discs.Release(er); Discs.Release(rec); }
+			finally { Discs.Release(er); Discs.Release(rec); }
 			return info;
 		}
 

@@ -1,13 +1,6 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Management;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.Resources;
-using System.Web.Script.Serialization;
-using System.Media;
 
 namespace TortaRen.UI
 {

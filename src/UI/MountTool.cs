@@ -116,12 +116,11 @@ namespace TortaRen.UI
             foreach (Control c in rows.Controls.Cast<Control>().ToList()) { rows.Controls.Remove(c); c.Dispose(); }
             foreach (var m in mounted.Take(4))
             {
-                var mm = m;
                 var row = new MountRow { Text = m.Letter + ":", Sub = Path.GetFileName(m.Image) };
                 var open = new PillButton { Text = "OPEN", Icon = Glyph.Folder, Style = PillStyle.Ghost, TextFont = Theme.Head(12f) };
                 var un = new PillButton { Text = "UNMOUNT", Icon = Glyph.Eject, Style = PillStyle.Danger, TextFont = Theme.Head(12f) };
-                open.Click += (s, e) => Program.OpenFolder(mm.Letter + ":\\");
-                un.Click += (s, e) => Unmount(mm);
+                open.Click += (s, e) => Program.OpenFolder(m.Letter + ":\\");
+                un.Click += (s, e) => Unmount(m);
                 row.Controls.Add(open);
                 row.Controls.Add(un);
                 row.Layout += (s, e) =>
