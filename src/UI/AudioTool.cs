@@ -81,8 +81,8 @@ namespace TortaRen.UI
                     Filter = "Music (*.mp3;*.wav;*.flac;*.wma;*.m4a;*.aac)|*.mp3;*.wav;*.flac;*.wma;*.m4a;*.aac|All files (*.*)|*.*" })
                     if (dlg.ShowDialog(FindForm()) == DialogResult.OK) AddPaths(dlg.FileNames);
             };
-            up.Click += (s, e) => Move(-1);
-            down.Click += (s, e) => Move(1);
+            up.Click += (s, e) => MoveSelected(-1);
+            down.Click += (s, e) => MoveSelected(1);
             remove.Click += (s, e) => RemoveSelected();
             clear.Click += (s, e) =>
             {
@@ -186,11 +186,11 @@ namespace TortaRen.UI
             if (i < 0 || i >= items.Count) { PlayerBar.Player.Stop(); return; }
             var item = items[i];
             var path = item.Path;
-            PlayerBar.Player.Play(() => (IPcmSource)new AudioFile(path), item.Title, Tuple.Create<object,object>(this, item));
+            PlayerBar.Player.Play(() => new AudioFile(path), item.Title, Tuple.Create<object,object>(this, item));
             list.Invalidate();
         }
 
-        private void Move(int d)
+        private void MoveSelected(int d)
         {
             if (Busy || list.SelectedIndices.Count != 1) return;
             int i = list.SelectedIndices[0], j = i + d;
@@ -295,12 +295,12 @@ namespace TortaRen.UI
         {
             int seconds = TotalSeconds;
             var info = burner.Info;
-            int cap = info != null && info.CanBurn && info.FreeSeconds > 0 ? info.FreeSeconds : 4800;
-            this.cap.Used = seconds;
-            this.cap.Capacity = cap;
-            this.cap.UsedText = Theme.Time(seconds) + " of music";
-            this.cap.CapacityText = Theme.Time(cap) + (info != null && info.CanBurn ? string.Empty : " (standard 80 min CD)");
-            this.cap.Invalidate();
+            int capacity = info != null && info.CanBurn && info.FreeSeconds > 0 ? info.FreeSeconds : 4800;
+            cap.Used = seconds;
+            cap.Capacity = capacity;
+            cap.UsedText = Theme.Time(seconds) + " of music";
+            cap.CapacityText = Theme.Time(capacity) + (info != null && info.CanBurn ? string.Empty : " (standard 80 min CD)");
+            cap.Invalidate();
             if (Busy) return;
             if (items.Count == 0) Job.SetReady(false, "Add the songs you want on the CD.");
             else if (items.Any(i => i.Seconds < 0)) Job.SetReady(false, "Reading the songs…");
@@ -309,7 +309,7 @@ namespace TortaRen.UI
             else if (burner.Selected == null) Job.SetReady(false, "Connect a CD burner.");
             else if (info == null || !info.CanBurn)
                 Job.SetReady(false, info != null && !string.IsNullOrEmpty(info.Message) ? info.Message : "Insert a blank CD-R.");
-            else if (seconds > cap) Job.SetReady(false, "Too much music for this CD: remove some songs.");
+            else if (seconds > capacity) Job.SetReady(false, "Too much music for this CD: remove some songs.");
             else Job.SetReady(true, "Ready to burn " + items.Count + " songs (" + Theme.Time(seconds) + ").");
         }
 

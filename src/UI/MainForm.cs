@@ -202,12 +202,12 @@ namespace TortaRen.UI
             upd.Click += delegate { Program.OpenUrl("https://disc-burner.example"); };
 
             // right: the slogan and the links
-            TextLabel pix = new TextLabel { Text = "For those who keep the fire burning.", TextFont = Theme.Body(9.5f, true), FireText = true, Align = StringAlignment.Far };
-            LinkText iso = new LinkText { Text = "TortaRen.org", Url = "https://disc-burner.example", TextFont = Theme.Body(9f, true), TextColor = Theme.Fire1 };
+            TextLabel slogan = new TextLabel { Text = "For those who keep the fire burning.", TextFont = Theme.Body(9.5f, true), FireText = true, Align = StringAlignment.Far };
+            LinkText home = new LinkText { Text = "TortaRen.org", Url = "https://disc-burner.example", TextFont = Theme.Body(9f, true), TextColor = Theme.Fire1 };
             TextLabel by = new TextLabel { Text = "by", TextFont = Theme.Body(9f, true), TextColor = Theme.Dim, Align = StringAlignment.Center };
-            LinkText rcp = new LinkText { Text = "MeltaBex.net", Url = "https://meltabex.example", TextFont = Theme.Body(9f, true), TextColor = Theme.Fire1 };
+            LinkText maker = new LinkText { Text = "MeltaBex.net", Url = "https://meltabex.example", TextFont = Theme.Body(9f, true), TextColor = Theme.Fire1 };
 
-            footer.Controls.AddRange(new Control[] { site, ver, upd, pix, iso, by, rcp });
+            footer.Controls.AddRange(new Control[] { site, ver, upd, slogan, home, by, maker });
 
             footer.Layout += delegate
             {
@@ -217,14 +217,14 @@ namespace TortaRen.UI
                 ver.SetBounds(site.Right + Theme.S(8), 0, Theme.S(66), h);
                 upd.SetBounds(ver.Right + Theme.S(4), (h - Theme.S(30)) / 2, Theme.S(196), Theme.S(30));
 
-                foreach (LinkText lt in new[] { iso, rcp }) { lt.Height = h; lt.Fit(); }
-                float w2; using (Graphics g = footer.CreateGraphics()) w2 = g.MeasureString(pix.Text, pix.TextFont).Width;
-                pix.Width = (int)w2 + Theme.S(8); pix.Height = h;
+                foreach (LinkText lt in new[] { home, maker }) { lt.Height = h; lt.Fit(); }
+                float w2; using (Graphics g = footer.CreateGraphics()) w2 = g.MeasureString(slogan.Text, slogan.TextFont).Width;
+                slogan.Width = (int)w2 + Theme.S(8); slogan.Height = h;
 
-                rcp.Location = new Point(footer.Width - rcp.Width - Theme.S(22), 0);
-                by.SetBounds(rcp.Left - Theme.S(22), 0, Theme.S(22), h);
-                iso.Location = new Point(by.Left - iso.Width, 0);
-                pix.Location = new Point(iso.Left - pix.Width - Theme.S(26), 0);
+                maker.Location = new Point(footer.Width - maker.Width - Theme.S(22), 0);
+                by.SetBounds(maker.Left - Theme.S(22), 0, Theme.S(22), h);
+                home.Location = new Point(by.Left - home.Width, 0);
+                slogan.Location = new Point(home.Left - slogan.Width - Theme.S(26), 0);
             };
         }
 
@@ -258,7 +258,7 @@ namespace TortaRen.UI
 
             // On a burning tool, the file comes in there: a folder to put files in,
             // an audio file to put in the list.
-            if (current != null && current != (Section)iso)
+            if (current != null && current != iso)
             {
                 bool used = false;
                 foreach (string p in files) used |= current.OpenFile(p);
