@@ -367,7 +367,7 @@ namespace TortaRen.Engine
                 while (done < total)
                 {
                     ct.ThrowIfCancellationRequested();
-                    int want = (int)Math.Min((long)Chunk, total - done);
+                    int want = (int)Math.Min(Chunk, total - done);
                     int readSize = ((want + 2048 - 1) / 2048) * 2048;
                     int fromFile = ReadFull(file, a, want);
                     int fromDisc = ReadWithRetry(disc, done, b, readSize);
@@ -435,7 +435,7 @@ namespace TortaRen.Engine
                     while (done < total)
                     {
                         ct.ThrowIfCancellationRequested();
-                        int want = (int)Math.Min((long)Chunk, total - done);
+                        int want = (int)Math.Min(Chunk, total - done);
                         int got = ReadWithRetry(disc, done, buf, want);
                         if (got <= 0) throw new BurnError("The drive stopped returning data at " + Theme.Size(done) + ".");
                         file.Write(buf, 0, got);
