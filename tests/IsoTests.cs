@@ -150,7 +150,7 @@ namespace TortaRen.Tests
                     Ui.Do(() => { usb.OpenFile(slow); usb.OpenFile(hybrid); });
                     var status = Ui.Do(() => Ui.Field<StatusLine>(usb, "plan"));
                     Ui.Wait(() => Ui.Field<string>(status, "text").Contains("(LIVE)"));
-                    File.WriteAllText(slow, "x");
+                    try { File.WriteAllText(slow, "x"); } catch (IOException) { }   // the check may close the pipe first
                     Thread.Sleep(500);
                     Assert.Contains("(LIVE)", Ui.Do(() => Ui.Field<string>(status, "text")));
                 }
